@@ -17,12 +17,12 @@ internal static class Program {
     internal const string Product = "ObvoTra WebView2 Pilot";
     internal const string DisplayName = "ObvoTra Player for Windows";
     internal const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    internal static readonly Uri Entry = new Uri("https://signage-player.example/player");
+    internal static readonly Uri Entry = new Uri("https://obvotra.com/player");
     internal static readonly string Root = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObvoTra", "WebView2Pilot");
     internal static readonly string Profile = Path.Combine(Root, "BrowserProfile");
     internal static readonly string StopName = "Local\\ObvoTra.WebView2Pilot.Stop." +
-        WindowsIdentity.GetCurrent().User.Value;
+        (Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName);
     internal static readonly string ConfigureName = StopName + ".Displays";
     [DllImport("kernel32.dll")]
     internal static extern uint SetThreadExecutionState(uint flags);
@@ -61,7 +61,7 @@ internal static class Program {
                 SignalStop();
                 return 0;
             }
-            if (Environment.OSVersion.Version.Major < 10)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major < 10)
                 throw new InvalidOperationException(
                     "The WebView2 pilot requires Windows 10 or 11. Use the separate Firefox compatibility player on older Windows.");
             try {
@@ -121,7 +121,7 @@ internal static class Program {
                 return key != null && key.GetValue(Product) != null;
         }
     }
-    internal static bool InitialStartup(bool? saved, bool existingProfile, bool current) {
+    internal static bool InitialStartup(bool? saved, bool existingProfile, bool current = false) {
         // A saved preference always wins. With none saved, a fresh install turns startup on, while
         // an existing profile keeps whatever the Run key currently says.
         return saved ?? (!existingProfile || current);

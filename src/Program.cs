@@ -91,18 +91,21 @@ internal static class DisplayTests {
     internal static int Preview(string path) {
         // Renders the settings window far off-screen and captures it to a PNG, without showing
         // anything to the user.
-        using (var form = new DisplaySettingsWindow(System.IO.Path.GetTempPath(), DisplaySettings.Default(Fixture(), "DISPLAY1"), Fixture())) {
-            form.StartPosition = FormStartPosition.Manual;
-            form.Location = new Point(-10000, -10000);
-            form.TopMost = false;
-            form.ShowInTaskbar = false;
-            form.Show();
-            // One DoEvents pass lets layout and painting run before the capture.
-            Application.DoEvents();
-            using (var bitmap = new Bitmap(form.Width, form.Height)) {
-                form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
-                bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-            }
+        using (var form = new DisplaySettingsWindow(System.IO.Path.GetTempPath(), DisplaySettings.Default(Fixture(), "DISPLAY1"), Fixture()))
+            return Capture(form, path);
+    }
+
+    internal static int Capture(Form form, string path) {
+        form.StartPosition = FormStartPosition.Manual;
+        form.Location = new Point(-10000, -10000);
+        form.TopMost = false;
+        form.ShowInTaskbar = false;
+        form.Show();
+        // One DoEvents pass lets layout and painting run before the capture.
+        Application.DoEvents();
+        using (var bitmap = new Bitmap(form.Width, form.Height)) {
+            form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+            bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
         }
         return 0;
     }
@@ -206,8 +209,9 @@ internal sealed class NativeHotkey : NativeWindow, IDisposable {
 
     internal NativeHotkey(Action action) {
         stop = action;
-        // The hidden message-only handle exists so WM_HOTKEY has somewhere to arrive.
-        CreateHandle(new CreateParams());
+        // The hidden message-only handle exists so WM_HOTKEY has somewhere to arrive. Mono needs a
+        // caption, even an empty one, to create it.
+        CreateHandle(new CreateParams { Caption = "" });
         const uint controlAlt = 0x2 | 0x1;
         // 0x2|0x1 is Ctrl+Alt, 0x4000 suppresses auto-repeat and 0x51 is Q. Registration fails if
         // any other process owns the combination.
@@ -247,6 +251,10 @@ internal sealed class NativeHotkey : NativeWindow, IDisposable {
         // register it again straight away.
         UnregisterHotKey(Handle, 1);
         DestroyHandle();
+    }
+    public override void DestroyHandle() {
+        // Mono's X11 driver can destroy only a control's handle; there this one is let go instead.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) base.DestroyHandle(); else ReleaseHandle();
     }
 }
 
