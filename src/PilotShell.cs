@@ -57,6 +57,9 @@ internal sealed class PilotShell : ApplicationContext
         menu.Items.Add("Display settings", null, delegate { ConfigureDisplays(); });
         menu.Items.Add("Open dashboard", null, delegate { Program.Open("https://obvotra.example/screens"); });
         var restart = new ToolStripMenuItem("Restart player");
+        // A drop-down opens, and so raises DropDownOpening, only while it holds an item; this one is
+        // replaced at each opening.
+        restart.DropDownItems.Add("All player screens");
         restart.DropDownOpening += delegate
         {
             restart.DropDownItems.Clear();

@@ -113,7 +113,8 @@ internal static class Program {
         } catch (WaitHandleCannotBeOpenedException) { }
     }
     internal static void Open(string url) {
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        // Mono's shell execute never reaches xdg-open, so off Windows xdg-open is started itself.
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT ? new ProcessStartInfo(url) { UseShellExecute = true } : new ProcessStartInfo("xdg-open", url));
     }
     internal static bool StartupEnabled {
         get {
