@@ -17,9 +17,9 @@ namespace Microsoft.Web.WebView2.Core {
     public enum CoreWebView2ReleaseChannels { Stable = 1 }
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
     public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved, CannotConnect, Timeout, ErrorHttpInvalidServerResponse }
-    public enum CoreWebView2ServerCertificateErrorAction { AlwaysAllow, Cancel }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2ServerCertificateErrorAction { Cancel }
+    public enum CoreWebView2PermissionState { Deny }
+    public enum CoreWebView2HostResourceAccessKind { DenyCors }
 
     public class WebView2RuntimeNotFoundException : Exception { }
 
