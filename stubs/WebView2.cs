@@ -174,7 +174,8 @@ namespace Microsoft.Web.WebView2.Core {
                     File.ReadAllBytes(Path.Combine(folder, Uri.UnescapeDataString(address.AbsolutePath.TrimStart('/'))));
                     completed.IsSuccess = true;
                 } else {
-                    using (HttpResponseMessage response = await http.GetAsync(address)) {
+                    // A browser never sends the fragment, which may hold the network key.
+                    using (HttpResponseMessage response = await http.GetAsync(address.GetLeftPart(UriPartial.Query))) {
                         completed.IsSuccess = response.IsSuccessStatusCode;
                         if (!completed.IsSuccess) completed.WebErrorStatus = CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse;
                     }
