@@ -79,7 +79,7 @@ internal static class DisplayTests {
             foreach (string f in new[] { "displays.json", "displays.json.previous", "network-key" }) { System.IO.File.Delete(System.IO.Path.Combine(root, f)); }
             foreach (int slot in new[] { 1, 2 }) {
                 string dir = DisplaySettings.KeyDirectory(root, slot);
-                System.IO.File.Delete(System.IO.Path.Combine(dir, "network-key"));
+                if (System.IO.Directory.Exists(dir)) System.IO.File.Delete(System.IO.Path.Combine(dir, "network-key"));
                 if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir);
             }
             if (System.IO.Directory.Exists(System.IO.Path.Combine(root, "Screens"))) System.IO.Directory.Delete(System.IO.Path.Combine(root, "Screens"));
