@@ -419,8 +419,7 @@ internal sealed class NativeUpdates : IDisposable {
             using (var content = await http.GetAsync(Feed + "policy.json", cancel.Token))
             using (var signature = await http.GetAsync(Feed + "policy.p7s", cancel.Token)) {
                 content.EnsureSuccessStatusCode(); signature.EnsureSuccessStatusCode();
-                byte[] content1 = await content.Content.ReadAsByteArrayAsync(), signature1 = await signature.Content.ReadAsByteArrayAsync();
-                return Verify(content1, signature1);
+                return Verify(await content.Content.ReadAsByteArrayAsync(), await signature.Content.ReadAsByteArrayAsync());
             }
         }
     }
