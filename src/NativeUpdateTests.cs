@@ -89,9 +89,8 @@ internal static class NativeUpdateTests
         });
         // An attempt at the same version just now must block a retry.
         if (NativeUpdates.CanAttempt(attempted, policy.version, DateTime.UtcNow)) return 11;
-        string attemptedText = attempted; string policyVersion = policy.version;
         // 25 hours later the same version may be attempted again.
-        if (!NativeUpdates.CanAttempt(attemptedText, policyVersion, DateTime.UtcNow.AddHours(25))) return 12;
+        if (!NativeUpdates.CanAttempt(attempted, policy.version, DateTime.UtcNow.AddHours(25))) return 12;
         // A different version is never blocked by an earlier attempt record.
         if (!NativeUpdates.CanAttempt(attempted, "0.5.2", DateTime.UtcNow)) return 13;
         var path = Path.Combine(Path.GetTempPath(), "ObvoTra-hash-test-" + Guid.NewGuid().ToString("N"));
